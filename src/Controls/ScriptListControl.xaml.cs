@@ -1,0 +1,34 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace EcuSimulator.Controls
+{
+    /// <summary>
+    /// Interaction logic for ScriptListControl.xaml
+    /// </summary>
+    public partial class ScriptListControl : UserControl
+    {
+        /// <summary>
+        /// XAML needs a true parameterless constructor. The optional-argument overload below does
+        /// not count as one.
+        /// </summary>
+        public ScriptListControl()
+        {
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// All labels default to empty, so this works with any subset of columns.
+        /// </summary>
+        public ScriptListControl(string action = "", string param = "", string value = "", string time = "")
+        {
+            InitializeComponent();
+            ActionLabel.Text = action;
+            ParamLabel.Text = param;
+            ValueLabel.Text = value;
+            TimeLabel.Text = time;
+        }
+
+
+    }
+}

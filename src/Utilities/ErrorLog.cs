@@ -1,0 +1,26 @@
+using EcuSimulator.API;
+using System;
+using System.IO;
+
+namespace EcuSimulator.Utilities
+{
+    public class ErrorLog
+    {
+        public static readonly String ErrorLogFile = Utils.SaveDirectory + "error_log.dat";
+
+        /// <summary>
+        /// Each line is prefixed with the Unix time from ApiClient. Result blocks, so logging waits
+        /// for that call.
+        /// </summary>
+        public static void LogError(String error)
+        {
+            long time = ApiClient.GetCurrentUnixTime().Result;
+            Boolean logExists = false;
+            if (File.Exists(ErrorLogFile)) logExists = true;
+            using (StreamWriter sr = new StreamWriter(ErrorLogFile, logExists))
+            {
+                sr.WriteLine(time.ToString()+": " + error);
+            }
+        }
+    }
+}
