@@ -563,7 +563,7 @@ namespace EcuSimulator {
 			if (ApplicationStarted) {
 				byte[] data = new byte[41];
 				// Every byte not written below stays 0xFF in the 41-byte frame.
-				Utils.FillArray(ref data, 0xFF);
+				Utils.FillArray<byte>(ref data, 0xFF);
 				byte[] engineHours = new byte[4];
 				byte[] engineHoursPTO = new byte[4];
 				byte[] idleEngineHours = new byte[4];
@@ -622,7 +622,7 @@ namespace EcuSimulator {
 		private void SendDataFrameC0A8 () {
 			if (ApplicationStarted) {
 				byte[] data = new byte[41];
-				Utils.FillArray(ref data, 0xFF);
+				Utils.FillArray<byte>(ref data, 0xFF);
 				data[0] = 0xC0;
 				data[1] = 0xA8;
 				// The speed slider stops at 255, so the low byte holds the whole value.
@@ -663,7 +663,7 @@ namespace EcuSimulator {
 					// below, which shows the 1-8 range message.
 					byte newEcu = byte.Parse(ECU.Text);
 					byte[] data = new byte[41];
-					Utils.FillArray(ref data, 0xFF);
+					Utils.FillArray<byte>(ref data, 0xFF);
 					data[0] = 0xC0;
 					data[1] = 0xA5;
 

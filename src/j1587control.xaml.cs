@@ -706,7 +706,7 @@ namespace EcuSimulator
             if (ApplicationStarted)
             {
                 byte[] data = new byte[41];
-                Utils.FillArray(ref data, 0xFF);
+                Utils.FillArray<byte>(ref data, 0xFF);
 
                 // The distance slider is in km but is sent in miles. Example: 160.9344 km is 100.0
                 // miles, so the UInt32 is 100 and the tenths byte is 0.
@@ -802,7 +802,7 @@ namespace EcuSimulator
                     tempOil = BitConverter.GetBytes((short)(EOT.SliderValue.Value + Math.Abs(EOT.SliderValue.Minimum)));
                 }
                 byte[] data = new byte[41];
-                Utils.FillArray(ref data, 0xFF);
+                Utils.FillArray<byte>(ref data, 0xFF);
                 data[0] = 0xD0;
                 data[1] = 0xA8;
                 // Only the low byte of the speed is sent. The 205 MPH slider maximum fits in it.
@@ -848,7 +848,7 @@ namespace EcuSimulator
                 try
                 {
                     byte[] data = new byte[41];
-                    Utils.FillArray(ref data, 0xFF);
+                    Utils.FillArray<byte>(ref data, 0xFF);
                     data[0] = 0xD0;
                     data[1] = 0xA5;
                     for (int i = 0; i < VIN.Text.Length; i++)

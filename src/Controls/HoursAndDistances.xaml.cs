@@ -27,7 +27,7 @@ namespace EcuSimulator.Controls
         /// Controls are added to what is already there, so calling this twice shows each parameter
         /// twice. An empty array adds nothing.
         /// </summary>
-        public void InitializeParameters(SliderTextProperties[] properties)
+        public void InitializeParameters(params SliderTextProperties[] properties)
         {
             for (int i = 0; i < properties.Length; i++)
             {

@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using EcuSimulator.Utilities;
-using EcuSimulator.Utilities.Utils;
+using static EcuSimulator.Utilities.Utils;
 
 namespace EcuSimulator.Controls
 {
@@ -36,12 +36,12 @@ namespace EcuSimulator.Controls
 			ParameterLabel.Content = props.LabelContent;
 		}
 
-		public void PartsVisible(bool text, bool slider, bool button, bool label)
+		public void PartsVisible(bool textFieldVisible, bool sliderVisible, bool actionButtonVisible, bool textlabelVisible)
 		{
-			TextLabel.Visibility = (text) ? Visibility.Visible : Visibility.Collapsed;
-			SliderValue.Visibility = (slider) ? Visibility.Visible : Visibility.Collapsed;
-			ButtonAction.Visibility = (button) ? Visibility.Visible : Visibility.Collapsed;
-			ParameterLabel.Visibility = (label) ? Visibility.Visible : Visibility.Collapsed;
+			TextLabel.Visibility = (textFieldVisible) ? Visibility.Visible : Visibility.Collapsed;
+			SliderValue.Visibility = (sliderVisible) ? Visibility.Visible : Visibility.Collapsed;
+			ButtonAction.Visibility = (actionButtonVisible) ? Visibility.Visible : Visibility.Collapsed;
+			ParameterLabel.Visibility = (textlabelVisible) ? Visibility.Visible : Visibility.Collapsed;
 		}
 
 		public void OnTextInput(object sender, RoutedEventArgs e)

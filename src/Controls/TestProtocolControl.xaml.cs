@@ -6,11 +6,7 @@ using System.Windows.Input;
 using System.Windows.Media.Animation;
 using EcuSimulator.Interfaces;
 using EcuSimulator.Utilities;
-using EcuSimulator.Utilities.Constants;
-using EcuSimulator.Utilities.Messages;
-using EcuSimulator.Utilities.Utils;
-using EcuSimulator.Utilities.Simulator.Pgn;
-using LogLevel = EcuSimulator.Interfaces.LogLevel;
+using static EcuSimulator.Utilities.Utils;
 
 
 namespace EcuSimulator.Controls

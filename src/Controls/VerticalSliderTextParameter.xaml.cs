@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using EcuSimulator.Utilities;
-using EcuSimulator.Utilities.Utils;
+using static EcuSimulator.Utilities.Utils;
 
 namespace EcuSimulator.Controls
 {

@@ -42,7 +42,7 @@ namespace EcuSimulator.Threads
         /// A null slider gets placeholder values, so indices in both lists stay aligned with the
         /// slider list.
         /// </summary>
-        public AutoUpdateParamsThread(Window context, List<Slider> sliders, AutoUpdateCallback callback, CheckHourUpdate[] checkCallback)
+        public AutoUpdateParamsThread(Window context, List<Slider> sliders, AutoUpdateCallback callback, params CheckHourUpdate[] checkCallback)
         {
             this.context = context;
             parameterSliders = sliders;

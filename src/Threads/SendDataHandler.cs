@@ -42,12 +42,12 @@ namespace EcuSimulator.Threads
             Context = context;
         }
 
-        public static void AddRequest(byte[] data, SendDataCallback success = null, SendDataCallback failed = null)
+        public static void AddRequest(byte[] data, SendDataCallback successCallback = null, SendDataCallback failedCallback = null)
         {
             // Empty arrays are dropped, and no callback fires for them.
             if (data.Length != 0)
             {
-                DataMessages.Add(new PackageInfo(data, success, failed));
+                DataMessages.Add(new PackageInfo(data, successCallback, failedCallback));
             }
         }
 

@@ -3,7 +3,7 @@ using EcuSimulator.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using static EcuSimulator.EventSystem.EventModels;
+using EcuSimulator.EventSystem.EventModels;
 
 namespace EcuSimulator.Threads
 {

@@ -43,9 +43,9 @@ namespace EcuSimulator.Utilities
         /// <summary>
         /// Sends the info command which toggles the blue LED light on the ECU Simulator.
         /// </summary>
-        /// <param name="failure">The callback function for when the command times out.</param>
-        /// <param name="success">The callback function for when the command is successfully sent.</param>
-        public static void SendDataFrameA0AE(SendDataCallback failure, SendDataCallback success)
+        /// <param name="failedCallback">The callback function for when the command times out.</param>
+        /// <param name="successCallback">The callback function for when the command is successfully sent.</param>
+        public static void SendDataFrameA0AE(SendDataCallback failedCallback, SendDataCallback successCallback)
         {
             //A0 AE
             byte[] data = new byte[41];
@@ -59,7 +59,7 @@ namespace EcuSimulator.Utilities
             string debug = "$" + BitConverter.ToString(data).Replace("-", "$");
 
             Debug.WriteLine(debug);
-            SendDataHandler.AddRequest(data, success, failure);
+            SendDataHandler.AddRequest(data, successCallback, failedCallback);
         }
 
         /// <summary>
