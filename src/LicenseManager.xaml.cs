@@ -290,7 +290,7 @@ namespace EcuSimulator
     private void LockHardware()
     {
       bool rightPort = false;
-      ComportHandler comportHandler = new ComportHandler();
+      comportHandler.ClearPortList();
       comportHandler.GetPorts();
       foreach (var port in comportHandler.Ports)
       {
@@ -307,6 +307,8 @@ namespace EcuSimulator
             {
               receiveData = new ReceiveDataThread(port, this);
               receiveData.Start();
+              SendDataHandler.AttachContext(this);
+              SendDataHandler.Start(receiveData, port);
               SimulatorSysCommands.SendDataFrameA0C5(
                 () =>
                 {

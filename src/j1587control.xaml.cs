@@ -315,6 +315,7 @@ namespace EcuSimulator
                 EngineHoursAndDist.ParameterControls[1].SliderValue.Value = properties.TotalVehicleDist;
                 EngineHoursAndDist.ParameterControls[4].SliderValue.Value = properties.TotalPtoHours;
                 SwitchTempScaleCB.IsChecked = properties.IsCelcius;
+                IsShowingCelcius = properties.IsCelcius;
                 UpdateTempSliders();
                 EIT.SliderValue.Value = properties.EIT;
                 EFT.SliderValue.Value = properties.EFT;
