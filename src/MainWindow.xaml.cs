@@ -318,6 +318,7 @@ namespace EcuSimulator
                 currentProtocolPage = proto;
                 FwUpdater.Visibility = Visibility.Collapsed;
                 SoftwareUpdater.Visibility = Visibility.Collapsed;
+                UpdateChecker.Visibility = Visibility.Collapsed;
                 // Flash Firmware visibility is changed only for developers; otherwise it keeps its
                 // current state.
                 if (Properties.Settings.Default.IsDeveloper) FlashFirmawre.Visibility = Visibility.Collapsed;
@@ -328,6 +329,7 @@ namespace EcuSimulator
                 currentProtocolPage = null;
                 FwUpdater.Visibility = Visibility.Visible;
                 SoftwareUpdater.Visibility = Visibility.Visible;
+                UpdateChecker.Visibility = Visibility.Visible;
                 if (Properties.Settings.Default.IsDeveloper) FlashFirmawre.Visibility = Visibility.Visible;
             }
             PageDisplay.Navigate(currentPage);
@@ -503,7 +505,7 @@ namespace EcuSimulator
         /// <summary>
         /// Puts a dot between every character of the version string
         /// </summary>
-        private string VersionConversion(string version)
+        public static string VersionConversion(string version)
         {
             string result = "";
             // For example, "213" gives "2.1.3", and an empty string gives an empty result.

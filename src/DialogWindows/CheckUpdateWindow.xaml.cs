@@ -1,4 +1,8 @@
+using EcuSimulator.Threads;
 using EcuSimulator.Utilities;
+using System;
+using System.Diagnostics;
+using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.IO.Ports;
@@ -69,9 +73,64 @@ namespace EcuSimulator.DialogWindows
             CheckUpdateButton.IsEnabled = true;
         }
 
+        /// <summary>
+        /// Asks the board on SelectedPort for its firmware version with A0C5, then compares it with
+        /// the latest entry of the firmware update log. It only reports; Settings > Firmware Update
+        /// installs.
+        /// </summary>
         private void GetLatestVersions()
         {
-            
+            ReceiveDataThread receiveData = new ReceiveDataThread(SelectedPort, this);
+            try
+            {
+                if (SelectedPort.IsOpen) SelectedPort.Close();
+                SelectedPort.BaudRate = 115200;
+                SelectedPort.Open();
+                receiveData.Start();
+                SendDataHandler.AttachContext(this);
+                SendDataHandler.Start(receiveData, SelectedPort);
+                Thread.Sleep(100);
+                SimulatorSysCommands.SendDataFrameA0C5(() =>
+                {
+                    ClosePort(receiveData);
+                    MessagePrompts.ShowGenericErrorMessage("Unable to get the Firmware Version of the Simulator. Please ensure the Hardware is connected properly to the computer.");
+                }, () =>
+                {
+                    // Bytes 21 to 23 of the response hold the firmware version.
+                    string boardVersion = MainWindow.VersionConversion(Utils.ByteArrayToString(receiveData.ResponseData, 21, 3));
+                    ClosePort(receiveData);
+                    UpdateLog latestUpdateLog = FirmwareUpdateWindow.DownloadFirmwareVersion();
+                    if (latestUpdateLog == null)
+                    {
+                        MessageBox.Show("Unable to get latest Update version. Please ensure you have a secure connection to the internet.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                        return;
+                    }
+                    string message = "Simulator Firmware: " + boardVersion + "\nLatest Firmware: " + latestUpdateLog.Version + "\n\nNotes: \n";
+                    foreach (string point in latestUpdateLog.Points)
+                        message += "- " + point + "\n";
+                    Version board, latest;
+                    if (Version.TryParse(boardVersion, out board) && Version.TryParse(latestUpdateLog.Version, out latest) && latest > board)
+                        message += "\nFirmware " + latestUpdateLog.Version + " is newer. You can install it from Settings > Firmware Update.";
+                    else
+                        message += "\nThe Simulator has the latest Firmware.";
+                    MessageBox.Show(message, "Check For Updates", MessageBoxButton.OK, MessageBoxImage.Information);
+                });
+            }
+            catch (Exception ex)
+            {
+                Debug.WriteLine(ex.Message + "\n" + ex.StackTrace);
+                ClosePort(receiveData);
+                MessagePrompts.ShowGenericErrorMessage("Could not open the Serial Port.\n" + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// The send thread ends by itself once the port is closed.
+        /// </summary>
+        private void ClosePort(ReceiveDataThread receiveData)
+        {
+            receiveData.Stop();
+            if (SelectedPort.IsOpen) SelectedPort.Close();
         }
     }
 }

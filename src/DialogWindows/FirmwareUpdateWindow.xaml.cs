@@ -354,7 +354,7 @@ namespace EcuSimulator.DialogWindows
 
         }
 
-        private UpdateLog DownloadFirmwareVersion()
+        public static UpdateLog DownloadFirmwareVersion()
         {
             List<UpdateLog> updateLogs = new List<UpdateLog>();
             string savedFileName = "firmware_update_logs.json";
