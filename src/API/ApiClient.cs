@@ -26,7 +26,7 @@ namespace EcuSimulator.API
         {
             HttpClient client = new HttpClient
             {
-                BaseAddress = new Uri("https://simulator-api.example/")
+                BaseAddress = new Uri(Settings.Default.ApiServerUrl)
             };
 
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
@@ -223,7 +223,8 @@ namespace EcuSimulator.API
 
         /// <summary>
         /// Gets the current time from the server. It returns -1 on any failure, so callers must
-        /// check for -1 before using the value as a time.
+        /// check for -1 before using the value as a time. Its failure is not logged, since
+        /// ErrorLog.LogError itself asks for this time.
         /// </summary>
         public static async Task<long> GetCurrentUnixTime()
         {
@@ -258,7 +259,6 @@ namespace EcuSimulator.API
             catch (Exception e)
             {
                 Debug.WriteLine(e.Message + "\n" + e.StackTrace);
-                ErrorLog.LogError("Unable to connect to the API Server");
                 return -1;
             }
         }

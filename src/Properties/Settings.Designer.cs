@@ -80,5 +80,17 @@ namespace EcuSimulator.Properties {
                 this["IsDeveloper"] = value;
             }
         }
+
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://simulator-api.example/")]
+        public string ApiServerUrl {
+            get {
+                return ((string)(this["ApiServerUrl"]));
+            }
+            set {
+                this["ApiServerUrl"] = value;
+            }
+        }
     }
 }

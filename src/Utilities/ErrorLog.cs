@@ -15,6 +15,7 @@ namespace EcuSimulator.Utilities
         public static void LogError(String error)
         {
             long time = ApiClient.GetCurrentUnixTime().Result;
+            Directory.CreateDirectory(Path.GetDirectoryName(ErrorLogFile));
             Boolean logExists = false;
             if (File.Exists(ErrorLogFile)) logExists = true;
             using (StreamWriter sr = new StreamWriter(ErrorLogFile, logExists))
