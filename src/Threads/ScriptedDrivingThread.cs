@@ -21,7 +21,6 @@ namespace EcuSimulator.Threads
 
         private DrivingScript script;
         private MainWindow context;
-        private Thread scriptThread;
         private StartCallback startCallback;
         private CompleteCallback completeCallback;
         private VaryingParametersThread varyingThread;
@@ -38,6 +37,7 @@ namespace EcuSimulator.Threads
         {
             this.script = script;
             this.context = context;
+            varyingThread = new VaryingParametersThread(context);
         }
 
         public void SetCallbacks(StartCallback start, CompleteCallback complete)
@@ -47,7 +47,8 @@ namespace EcuSimulator.Threads
         }
 
         /// <summary>
-        /// Opens the progress window; the commands start once it has rendered its rows.
+        /// Opens the progress window; the start callback, the varying thread and the commands
+        /// start once it has rendered its rows, unless the script was stopped before that.
         /// </summary>
         public void StartThread()
         {
@@ -58,9 +59,9 @@ namespace EcuSimulator.Threads
             progress.SetLoadedCallback(() =>
             {
                 if (!IsRunning) return;
-                scriptThread = new Thread(Run);
-                scriptThread.IsBackground = true;
-                scriptThread.Start();
+                startCallback?.Invoke();
+                varyingThread.StartVaryingThread();
+                new Thread(Run) { IsBackground = true }.Start();
             });
             progress.Owner = context;
             progress.Show();
@@ -75,10 +76,6 @@ namespace EcuSimulator.Threads
         {
             try
             {
-                context.Dispatcher.Invoke(() => startCallback?.Invoke());
-                varyingThread = new VaryingParametersThread(context);
-                varyingThread.StartVaryingThread();
-
                 foreach (Command command in script.Commands)
                 {
                     if (!IsRunning) break;
@@ -111,7 +108,7 @@ namespace EcuSimulator.Threads
             if (Interlocked.Exchange(ref finished, 1) == 1) return;
             IsRunning = false;
             stopEvent.Set();
-            if (varyingThread != null) varyingThread.StopVaryingThread();
+            varyingThread.StopVaryingThread();
             EventSystem<ScriptProgressEvent>.InvokeUi(context, ScriptEvent.COMPLETED);
             context.Dispatcher.Invoke(() => completeCallback?.Invoke());
         }
