@@ -184,6 +184,8 @@ namespace EcuSimulator
         }
         else if (verifyStatus == VerifyStatus.ACTIVATING)
         {
+          Settings.Default.LicenseKey = dbKey.Key;
+          Settings.Default.Save();
           UpdateKeyOnline(dbKey);
 
           Dispatcher.Invoke(() =>

@@ -360,6 +360,7 @@ namespace EcuSimulator.DialogWindows
             string savedFileName = "firmware_update_logs.json";
             try
             {
+                Directory.CreateDirectory(Utils.SaveDirectory);
                 using (var client = new WebClient())
                 {
                     client.DownloadFile(new Uri(Utils.WebServerUrl + savedFileName), Utils.SaveDirectory + savedFileName);

@@ -137,6 +137,7 @@ namespace EcuSimulator.Utilities
             String fName = "update_log.json";
             try
             {
+                Directory.CreateDirectory(Utils.SaveDirectory);
                 using (WebClient client = new WebClient())
                 {
                     client.DownloadFile(new Uri(Utils.WebServerUrl + fName), Utils.SaveDirectory + fName);
@@ -187,7 +188,7 @@ namespace EcuSimulator.Utilities
             // The update log is sent before shutdown is requested.
             UploadUpdateLog();
             MessageBox.Show("Application installed! You may now run it from the Start menu. This application will now close.");
-            Application.Current.Shutdown();
+            Application.Current.Dispatcher.Invoke(() => Application.Current.Shutdown());
             
 
         }
