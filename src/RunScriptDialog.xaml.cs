@@ -61,8 +61,8 @@ namespace EcuSimulator
             if (script == null) return;
             foreach (Command command in script.Commands)
             {
-                // TimeInState is in minutes, shown as hh:mm:ss.
-                TimeSpan time = TimeSpan.FromMinutes(command.TimeInState);
+                // TimeInState is in minutes, shown as hh:mm:ss rounded to the second as ScriptedDrivingThread runs it.
+                TimeSpan time = TimeSpan.FromSeconds(Math.Round(command.TimeInState * 60));
                 CommandList.Items.Add(new RunScriptListControl(command.Action.GetName(), command.Parameter.GetName(), command.ParamValue.ToString(),
                     string.Format("{0:00}:{1:00}:{2:00}", (int)time.TotalHours, time.Minutes, time.Seconds)));
             }

@@ -99,6 +99,7 @@ namespace EcuSimulator
                 // 1.
                 editCommandWindow.IntervalRange.Value = newScript.Commands[selectedCommand].RandomInterval;
                 editCommandWindow.ValueOffsetText.Text = newScript.Commands[selectedCommand].RandomRange.ToString();
+                editCommandWindow.VaryingParamEnabled.IsChecked = newScript.Commands[selectedCommand].RandomInterval != -1;
 
                 editCommandWindow.ShowDialog();
 

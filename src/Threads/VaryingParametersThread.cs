@@ -72,7 +72,7 @@ namespace EcuSimulator.Threads
         {
             while (isRunning)
             {
-                foreach(KeyValuePair<Parameter, VaryingParameter> entry in paramsToUpdate)
+                foreach(KeyValuePair<Parameter, VaryingParameter> entry in new List<KeyValuePair<Parameter, VaryingParameter>>(paramsToUpdate))
                 {
                     // An Interval of -1, the default, means the parameter is not varied.
                     if (entry.Value.Interval != -1)
