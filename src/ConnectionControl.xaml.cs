@@ -178,8 +178,23 @@ namespace EcuSimulator
             }
         }
 
+        /// <summary>
+        /// InitializeComponent loads the XAML only once, so the lists are emptied and the controls
+        /// locked by ConnectButton_Click are released here before they are filled again. The
+        /// selection handlers are detached while clearing, because an empty list selects index -1.
+        /// </summary>
         private void ResetUI ()
         {
+            ComportList.SelectionChanged -= ComportList_SelectionChanged;
+            ProtocolList.SelectionChanged -= ProtocolList_SelectionChanged;
+            ComportList.Items.Clear();
+            ProtocolList.Items.Clear();
+            comportHandler.ClearPortList();
+            ComportList.SelectionChanged += ComportList_SelectionChanged;
+            ProtocolList.SelectionChanged += ProtocolList_SelectionChanged;
+            ConnectButton.Content = "Connect";
+            ComportList.IsEnabled = true;
+            ProtocolList.IsEnabled = true;
             InitializeComponent();
             InitConnection();
             InitializeUiElements();

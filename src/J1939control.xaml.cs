@@ -185,7 +185,7 @@ namespace EcuSimulator {
             TPTH.PartsVisible(sliderVisible: true, textFieldVisible: true, textlabelVisible: false, actionButtonVisible: true);
             TPTH.SliderValue.PreviewMouseUp += new MouseButtonEventHandler(SendSliderHours);
             TPTH.TextLabel.LostFocus += new RoutedEventHandler(SendHours_Clicked);
-            TPTH.ButtonAction.Click += new RoutedEventHandler(SendSpeedRpmTemp_Clicked);
+            TPTH.ButtonAction.Click += new RoutedEventHandler(SendHours_Clicked);
 
             ETIFU.SetProperties(new SliderTextProperties {
                 SliderMin = 0,
@@ -198,7 +198,7 @@ namespace EcuSimulator {
             ETIFU.PartsVisible(sliderVisible: true, textFieldVisible: true, textlabelVisible: false, actionButtonVisible: true);
             ETIFU.SliderValue.PreviewMouseUp += new MouseButtonEventHandler(SendSliderHours);
             ETIFU.TextLabel.LostFocus += new RoutedEventHandler(SendHours_Clicked);
-            ETIFU.ButtonAction.Click += new RoutedEventHandler(SendSpeedRpmTemp_Clicked);
+            ETIFU.ButtonAction.Click += new RoutedEventHandler(SendHours_Clicked);
 
             ETR.SetProperties(new SliderTextProperties {
                 SliderMin = 0,
@@ -211,7 +211,7 @@ namespace EcuSimulator {
             ETR.PartsVisible(sliderVisible: true, textFieldVisible: true, textlabelVisible: false, actionButtonVisible: true);
             ETR.SliderValue.PreviewMouseUp += new MouseButtonEventHandler(SendSliderHours);
             ETR.TextLabel.LostFocus += new RoutedEventHandler(SendHours_Clicked);
-            ETR.ButtonAction.Click += new RoutedEventHandler(SendSpeedRpmTemp_Clicked);
+            ETR.ButtonAction.Click += new RoutedEventHandler(SendHours_Clicked);
             #endregion
             #region Temperature
             // Intercooler Temperature
@@ -594,7 +594,7 @@ namespace EcuSimulator {
 
                     RunDriverScript(dialog.getSelectedScript());
 
-                } else if (!Context.SelectedPort.IsOpen) {
+                } else {
                     MessageBox.Show("Please connect to the device before running the script", "", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 }
 

@@ -273,15 +273,16 @@ namespace EcuSimulator
         }
 
         /// <summary>
-        /// Expects currentProtocolPage to be set, since a protocol page is used here. Clears the
-        /// bytes still buffered from the failed connection before closing the port.
+        /// currentProtocolPage is still null when the first handshake of a connection fails, since
+        /// no protocol page has been loaded yet. Clears the bytes still buffered from the failed
+        /// connection before closing the port.
         /// </summary>
         private void HandshakeFail()
         {
             _receiveData.MainBuffer.Buffer.Clear();
             CloseSerialPort();
-            currentProtocolPage.SaveParameters();
-            currentProtocolPage.StopAllThreads();
+            currentProtocolPage?.SaveParameters();
+            currentProtocolPage?.StopAllThreads();
             ConnectionControl controlPage = new ConnectionControl();
             controlPage.Context = this;
             LoadControl(controlPage);
@@ -363,14 +364,14 @@ namespace EcuSimulator
             RunScriptDialog win = new RunScriptDialog();
             win.Owner = this;
             win.ShowDialog();
-            // The script runs only when the port is open, and it runs on the current protocol
-            // page.
+            // The script runs only when the port is open and a protocol page is shown, and it runs
+            // on that page.
             if (win.isRunningScript())
             {
-                if (SelectedPort != null && SelectedPort.IsOpen)
+                if (SelectedPort != null && SelectedPort.IsOpen && currentProtocolPage != null)
                 {
                     currentProtocolPage.RunDriverScript(win.getSelectedScript());
-                }else if (SelectedPort == null || !SelectedPort.IsOpen)
+                }else
                 {
                     System.Windows.MessageBox.Show("Please connect to the device before running the script");
                 }
@@ -444,7 +445,7 @@ namespace EcuSimulator
             DraritecLogo.IsChecked = true;
             this.Icon = new BitmapImage(new Uri("pack://application:,,,/images/ges_logo.ico"));
             // A protocol page saves its parameters before a new page of the same protocol replaces
-            // it. Only J1939 and OBDII pages are rebuilt.
+            // it, and a replaced page's threads are stopped. Only J1939 and OBDII pages are rebuilt.
             IProtocolControl proto = currentPage as IProtocolControl;
             if (proto == null)
             {
@@ -458,12 +459,14 @@ namespace EcuSimulator
                 switch (CurrentProtocol)
                 {
                     case Protocols.J1939:
+                        currentProtocolPage.StopAllThreads();
                         J1939Control controlPage = new J1939Control();
                         controlPage.Context = this;
                         controlPage.InitAutoUpdateThread();
                         LoadControl(controlPage);
                         break;
                     case Protocols.OBDII:
+                        currentProtocolPage.StopAllThreads();
                         OBD2Control controlPage1 = new OBD2Control();
                         controlPage1.Context = this;
                         controlPage1.InitAutoUpdateThread();

@@ -660,8 +660,13 @@ namespace EcuSimulator {
 			if (VIN.Text.Length == 17) {
 				try {
 					// Empty, non-numeric or over-255 text throws here and lands in the catch
-					// below, which shows the 1-8 range message.
+					// below, which shows the 1-8 range message. A parsed address outside 1-8
+					// shows it too, since Save VIN reaches this without Start's check.
 					byte newEcu = byte.Parse(ECU.Text);
+					if (newEcu < 0x01 || newEcu > 0x08) {
+						MessagePrompts.ShowRangeErrorMessage(1, 8);
+						return;
+					}
 					byte[] data = new byte[41];
 					Utils.FillArray<byte>(ref data, 0xFF);
 					data[0] = 0xC0;

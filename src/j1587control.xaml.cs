@@ -536,7 +536,7 @@ namespace EcuSimulator
                 {
                     RunDriverScript(dialog.getSelectedScript());
                 }
-                else if(!Context.SelectedPort.IsOpen)
+                else
                 {
                     MessageBox.Show("Please connect to the device before running the script", "", MessageBoxButton.OK, MessageBoxImage.Warning);
                 }

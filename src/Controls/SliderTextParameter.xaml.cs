@@ -31,8 +31,9 @@ namespace EcuSimulator.Controls
 			SliderValue.Maximum = props.SliderMax;
 			SliderValue.Value = props.SliderDefaultValue;
 			SliderValue.TickFrequency = props.SliderTickFreq;
-			// The ValueChanged above used the old tick step, so the text is rewritten here.
-			TextLabel.Text = props.SliderDefaultValue.ToString();
+			// The ValueChanged above used the old tick step, so the text is rewritten here with the
+			// new one.
+			DisplayText(SliderValue, null);
 			ParameterLabel.Content = props.LabelContent;
 		}
 

@@ -32,8 +32,8 @@ namespace EcuSimulator.Controls
 			SliderValue.Value = props.SliderDefaultValue;
 			SliderValue.TickFrequency = props.SliderTickFreq;
 			// The slider's ValueChanged above formatted with the previous tick step, so the text
-			// is written again here.
-			TextLabel.Text = props.SliderDefaultValue.ToString();
+			// is written again here with the new one.
+			DisplayText(SliderValue, null);
 			ParameterLabel.Content = props.LabelContent;
 		}
 
