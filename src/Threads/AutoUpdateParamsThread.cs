@@ -105,14 +105,14 @@ namespace EcuSimulator.Threads
                     UpdateValues();
                 });
             }
-            // Only differences of these whole-second stamps are used, so the fixed epoch and the
-            // local time zone cancel out.
-            long prevTime = (long)(DateTime.Now.Subtract(new DateTime(1970, 1, 1))).TotalSeconds;
+            // Only differences of these whole-second stamps are used, so the fixed epoch cancels
+            // out, and UTC keeps a daylight-saving change out of them.
+            long prevTime = (long)(DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1))).TotalSeconds;
             Thread.Sleep(100);
             while (IsRunning)
             {
                 
-                long time = (long)(DateTime.Now.Subtract(new DateTime(1970, 1, 1))).TotalSeconds;
+                long time = (long)(DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1))).TotalSeconds;
                 if (IsSimRunning)
                 {
                     try
@@ -180,10 +180,12 @@ namespace EcuSimulator.Threads
                         System.Diagnostics.Debug.WriteLine("Updated the Hours and Distance");
                         Thread.Sleep(3000);
                     }
-                    catch (Exception e)
+                    // An abort from StartThread or StopThread is not caught, so it cannot clear
+                    // the IsRunning that a restart has already set for the new worker.
+                    catch (Exception e) when (!(e is ThreadAbortException))
                     {
                         System.Diagnostics.Debug.WriteLine(e.Message + "\n" + e.StackTrace);
-                        // Any exception ends the loop.
+                        // Any other exception ends the loop.
                         IsRunning = false;
                     }
                     

@@ -49,6 +49,10 @@ namespace EcuSimulator.Threads
         public void StopThread()
         {
             if (updateThread != null && updateThread.IsAlive) updateThread.Abort();
+            // The abort is rethrown past RunUpdate's catch and skips its release, so the port is
+            // closed and the receive thread stopped here. A restart by StartThread keeps them.
+            port.Close();
+            receiveDataHandler.Stop();
             // After this, the instance cannot run another update, because UpdateFirmware reads
             // firmwareData.Length.
             firmwareData = null;
@@ -98,7 +102,9 @@ namespace EcuSimulator.Threads
                 int indx = 0;
                 int numOfFullPackets = 0;
                 int remainder = 0;
-                bool allDataSent = false;
+                // True while every full packet so far was acked, so an image with no full packet
+                // goes straight on to its tail.
+                bool allDataSent = true;
                 int dataLen = firmwareData.Length;
 
                 // An empty image sends nothing and shows the message, but RunUserFirmware and
@@ -122,6 +128,7 @@ namespace EcuSimulator.Threads
                             // any stage leaves the loop, and later full packets are not sent.
                             for (int packet = 0; packet < numOfFullPackets; packet++)
                             {
+                                allDataSent = false;
                                 indx = 0;
                                 checksum = 0x00;
                                 for (int j = packet * 256; j < 256 + packet * 256; j++)
@@ -204,8 +211,8 @@ namespace EcuSimulator.Threads
                             }
 
                             // An image that is an exact multiple of 256 bytes has no tail packet
-                            // and is reported complete here.
-                            if (remainder == 0)
+                            // and is reported complete here once all its packets were acked.
+                            if (remainder == 0 && allDataSent)
                             {
                                 Progress = 100;
                                 updateResult = true;

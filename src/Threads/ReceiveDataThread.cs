@@ -28,14 +28,15 @@ namespace EcuSimulator.Threads
 
         public void Start()
         {
-            if (receiveThread != null && !receiveThread.IsAlive) receiveThread.Start();
+            if (receiveThread != null && receiveThread.ThreadState == ThreadState.Unstarted) receiveThread.Start();
             else
             {
                 if (receiveThread == null) receiveThread = new Thread(ProcessSerial);
-                else if (receiveThread.IsAlive)
+                else
                 {
-                    // A running thread is aborted and replaced by a new one.
-                    receiveThread.Abort();
+                    // A thread that has run cannot be started again, so a running one is aborted
+                    // and either is replaced by a new one.
+                    if (receiveThread.IsAlive) receiveThread.Abort();
                     receiveThread = new Thread(ProcessSerial);
                 }
                 receiveThread.Start();

@@ -44,10 +44,11 @@ namespace EcuSimulator.Threads
 
         public static void AddRequest(byte[] data, SendDataCallback successCallback = null, SendDataCallback failedCallback = null)
         {
-            // Empty arrays are dropped, and no callback fires for them.
+            // Empty arrays are dropped, and no callback fires for them. The UI and handshake
+            // threads add while the send thread removes, so both lock the list.
             if (data.Length != 0)
             {
-                DataMessages.Add(new PackageInfo(data, successCallback, failedCallback));
+                lock (DataMessages) DataMessages.Add(new PackageInfo(data, successCallback, failedCallback));
             }
         }
 
@@ -80,9 +81,9 @@ namespace EcuSimulator.Threads
                             if (PackageVerified != true)
                             {
                                 Port.Write(DataMessages[0].Data, 0, DataMessages[0].Data.Length);
-                                // The ack is checked right after writing. A reply that arrives
-                                // later is seen on the next pass, which writes the data again
-                                // first, so one message can go out more than once.
+                                // The ack is checked 250 ms after writing, so the data is written
+                                // again only when no ack came in that time.
+                                Thread.Sleep(250);
                                 if (ReceiveHandler.MainBuffer.CommandComplete == BufferHandler.PackageResult.Complete)
                                 {
                                     PackageVerified = true;
@@ -92,7 +93,6 @@ namespace EcuSimulator.Threads
                                 }
                                 DataMessages[0].Attempts++;
                                 System.Diagnostics.Debug.WriteLine("Unable to send data: Tried " + DataMessages[0].Attempts + " times...");
-                                Thread.Sleep(250);
                                 continue;
                             }
                         }
@@ -123,20 +123,22 @@ namespace EcuSimulator.Threads
         }
 
         /// <summary>
-        /// Callbacks run before the message is removed, so an AddRequest made inside a callback is
-        /// queued behind it. Clearing the buffer stops the next message from seeing this ack.
+        /// The message is removed before its callback runs, since a callback that closes the port
+        /// stops this thread from within it. Clearing the buffer stops the next message from seeing
+        /// this ack.
         /// </summary>
         static void PostResult(bool success)
         {
             if (DataMessages.Count > 0)
             {
-                Context.Dispatcher.Invoke(() => {
-                    if (success) DataMessages[0].SuccessCallback?.Invoke();
-                    else DataMessages[0].FailedCallback?.Invoke();
-                });
+                PackageInfo package = DataMessages[0];
                 ReceiveHandler.ClearBuffer();
-                DataMessages.RemoveAt(0);
+                lock (DataMessages) DataMessages.RemoveAt(0);
                 PackageVerified = false;
+                Context.Dispatcher.Invoke(() => {
+                    if (success) package.SuccessCallback?.Invoke();
+                    else package.FailedCallback?.Invoke();
+                });
             }
         }
     }

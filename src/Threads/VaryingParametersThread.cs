@@ -22,16 +22,19 @@ namespace EcuSimulator.Threads
         public VaryingParametersThread(MainWindow context)
         {
             this.context = context;
-            // A Thread can be started only once. StartVaryingThread on an instance whose thread
-            // has already run throws ThreadStateException.
+            // A Thread can be started only once, so StartVaryingThread builds a new one for every
+            // start.
             ParameterUpdateThread = new Thread(Run);   
         }
 
         public void StartVaryingThread()
         {
             if (ParameterUpdateThread != null && ParameterUpdateThread.IsAlive) ParameterUpdateThread.Abort();
+            // Removed first, so a restart leaves the handler subscribed once.
+            EventSystem<ScriptVaryingUpdate>.UnsubscribeEvent(UpdateVaryingParams);
             EventSystem<ScriptVaryingUpdate>.SubscribeEvent(UpdateVaryingParams);
             isRunning = true;
+            ParameterUpdateThread = new Thread(Run);
             ParameterUpdateThread.Start();
         }
 
@@ -43,27 +46,30 @@ namespace EcuSimulator.Threads
 
         /// <summary>
         /// An update for a known parameter zeroes both counters, so the new value goes out on the
-        /// next tick.
+        /// next tick. It runs on the UI thread, so the dictionary is locked against Run's copy.
         /// </summary>
         public void UpdateVaryingParams(Command updatedCommand)
         {
             if (updatedCommand != null)
             {
-                if (paramsToUpdate.ContainsKey(updatedCommand.Parameter))
+                lock (paramsToUpdate)
                 {
-                    paramsToUpdate[updatedCommand.Parameter].Action = updatedCommand.Action;
-                    paramsToUpdate[updatedCommand.Parameter].BaseValue = updatedCommand.ParamValue;
-                    paramsToUpdate[updatedCommand.Parameter].Interval = updatedCommand.RandomInterval;
-                    paramsToUpdate[updatedCommand.Parameter].RandomRange = updatedCommand.RandomRange;
-                    paramsToUpdate[updatedCommand.Parameter].Timer = 0;
-                    paramsToUpdate[updatedCommand.Parameter].TimeStamp = 0;
-                }
-                else
-                {
-                    paramsToUpdate.Add(updatedCommand.Parameter, new VaryingParameter()
+                    if (paramsToUpdate.ContainsKey(updatedCommand.Parameter))
                     {
-                        Action = updatedCommand.Action, BaseValue = updatedCommand.ParamValue, Interval = updatedCommand.RandomInterval, RandomRange = updatedCommand.RandomRange
-                    });
+                        paramsToUpdate[updatedCommand.Parameter].Action = updatedCommand.Action;
+                        paramsToUpdate[updatedCommand.Parameter].BaseValue = updatedCommand.ParamValue;
+                        paramsToUpdate[updatedCommand.Parameter].Interval = updatedCommand.RandomInterval;
+                        paramsToUpdate[updatedCommand.Parameter].RandomRange = updatedCommand.RandomRange;
+                        paramsToUpdate[updatedCommand.Parameter].Timer = 0;
+                        paramsToUpdate[updatedCommand.Parameter].TimeStamp = 0;
+                    }
+                    else
+                    {
+                        paramsToUpdate.Add(updatedCommand.Parameter, new VaryingParameter()
+                        {
+                            Action = updatedCommand.Action, BaseValue = updatedCommand.ParamValue, Interval = updatedCommand.RandomInterval, RandomRange = updatedCommand.RandomRange
+                        });
+                    }
                 }
             }
         }
@@ -72,7 +78,9 @@ namespace EcuSimulator.Threads
         {
             while (isRunning)
             {
-                foreach(KeyValuePair<Parameter, VaryingParameter> entry in new List<KeyValuePair<Parameter, VaryingParameter>>(paramsToUpdate))
+                List<KeyValuePair<Parameter, VaryingParameter>> entries;
+                lock (paramsToUpdate) entries = new List<KeyValuePair<Parameter, VaryingParameter>>(paramsToUpdate);
+                foreach(KeyValuePair<Parameter, VaryingParameter> entry in entries)
                 {
                     // An Interval of -1, the default, means the parameter is not varied.
                     if (entry.Value.Interval != -1)
