@@ -149,14 +149,14 @@ namespace EcuSimulator.Utilities
             int result = 0;
             if (Type.GetTypeCode(type.GetType()) == TypeCode.Int16)
             {
-                result = GetInt16(pos);
+                result = (short)GetInt16(pos);
             }
             else if (Type.GetTypeCode(type.GetType()) == TypeCode.Int32)
             {
                 result = GetInt32(pos);
             }
-            // ChangeType is checked and GetInt16 does not sign-extend, so an Int16 read above
-            // 32767 throws OverflowException.
+            // ChangeType is checked and GetInt16 does not sign-extend, so an Int16 read is cast
+            // to short first: 0xFFFE gives -2.
             return (T)Convert.ChangeType(result, typeof(T));
         }
 

@@ -94,7 +94,7 @@ namespace EcuSimulator.Utilities
         public static void SaveParameters(Protocols protocol, object data)
         {
             // Serialised outside the try, so a serialisation error propagates to the caller, while
-            // file errors only reach debug output.
+            // file errors are shown to the user.
             string jsonData = JsonConvert.SerializeObject(data);
             try
             {
@@ -106,6 +106,7 @@ namespace EcuSimulator.Utilities
             catch (Exception e)
             {
                 Debug.WriteLine(e.Message + "\n" + e.StackTrace);
+                MessagePrompts.ShowGenericErrorMessage("Unable to save the parameters.\n" + e.Message);
             }
         }
 
@@ -320,14 +321,14 @@ namespace EcuSimulator.Utilities
             {
 
                 //If we're here, the CRC values match.
-                for (int i = 5; i < data.Length - 4; i++)
+                //Filler data is not sent back to the caller. It follows the payload, so only the
+                //0xFF bytes after the last other byte are left out, and a 0xFF within the payload
+                //keeps its place.
+                int end = data.Length - 4;
+                while (end > 5 && data[end - 1] == 0xFF)
+                    end--;
+                for (int i = 5; i < end; i++)
                 {
-                    //Filler data is not sent back to the caller.
-                    if (data[i] == 0xFF)
-                        continue;
-
-                    // Every 0xFF is dropped, not only trailing filler, so a payload byte equal to
-                    // 0xFF is lost and the following bytes shift down.
                     newDataSet.Add(data[i]);
                 }
             }
@@ -411,6 +412,11 @@ namespace EcuSimulator.Utilities
                 {
                     Debug.WriteLine(ex.Message + "\n" + ex.StackTrace);
                     return false;
+                }
+                finally
+                {
+                    encryptStream.Dispose();
+                    aes.Dispose();
                 }
             }
 

@@ -28,6 +28,7 @@ namespace EcuSimulator.Tests
 
             Assert.True(Utils.ConfirmCRC(frame));
             Assert.Equal(new byte[] { 0x53, 0x4E, 0x31, 0x4C }, Utils.ParseResponse(frame));
+            Assert.Equal(new byte[] { 0x53, 0xFF, 0x31 }, Utils.ParseResponse(Frame(0x53, 0xFF, 0x31)));
 
             frame[6] ^= 0x01;
             Assert.False(Utils.ConfirmCRC(frame));
@@ -64,6 +65,14 @@ namespace EcuSimulator.Tests
 
             Assert.Equal(new[] { frame[37], frame[38], frame[39], frame[40] },
                 new[] { (byte)(crc >> 24), (byte)(crc >> 16), (byte)(crc >> 8), (byte)crc });
+        }
+
+        [Fact]
+        public void BufferReadsBackTheInt16ItWasGiven()
+        {
+            BufferHandler buffer = new BufferHandler();
+            buffer.Add<short>(-2);
+            Assert.Equal((short)-2, buffer.Get<short>(0, 0));
         }
 
         [Fact]
