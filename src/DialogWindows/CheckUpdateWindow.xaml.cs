@@ -25,7 +25,7 @@ namespace EcuSimulator.DialogWindows
 
         /// <summary>
         /// When no ports are found, a placeholder entry is shown and both the list and the button
-        /// are disabled.
+        /// are disabled. A refresh that finds ports enables the list again.
         /// </summary>
         private void InitConnection()
         {
@@ -43,6 +43,7 @@ namespace EcuSimulator.DialogWindows
                 {
                     ComPortList.Items.Add(x);
                 }
+                ComPortList.IsEnabled = true;
                 // Subscribed before SelectedIndex is set, so selecting the first port runs the
                 // handler and enables the button.
                 ComPortList.SelectionChanged += ComPortList_SelectionChanged;

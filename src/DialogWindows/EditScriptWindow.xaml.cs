@@ -62,9 +62,13 @@ namespace EcuSimulator.DialogWindows
                         }
                     }catch(Exception s)
                     {
-                        // A file that cannot be read or parsed is only logged. The script names
-                        // stay listed.
+                        // A file that cannot be read or parsed is logged and leaves an empty
+                        // script with nothing selected, so it is not edited under that name. The
+                        // script names stay listed.
                         System.Diagnostics.Debug.WriteLine(s.Message + "\n" + s.StackTrace);
+                        selectedScript = new DrivingScript();
+                        ScriptList.SelectedIndex = -1;
+                        RefreshCommandList();
                     }
                 }
             }
@@ -93,7 +97,8 @@ namespace EcuSimulator.DialogWindows
 
         private void SaveScript_Clicked(object sender, RoutedEventArgs e)
         {
-            string name = ScriptList.Items[ScriptList.SelectedIndex].ToString();
+            // Nothing is selected when no script file exists yet.
+            string name = ScriptList.SelectedIndex >= 0 ? ScriptList.Items[ScriptList.SelectedIndex].ToString() : selectedScript.ScriptName;
 
             // A script with no commands is never saved.
             if (selectedScript.Commands.Count > 0)
@@ -197,20 +202,32 @@ namespace EcuSimulator.DialogWindows
 
             // The path is the displayed name plus ".json", matching the names stripped in
             // InitializeScriptList.
-            using (StreamReader reader = new StreamReader(Utils.SaveDirectory + "Scripts/" + listbox.Items[listbox.SelectedIndex].ToString() + ".json"))
+            try
             {
-                string json = reader.ReadToEnd();
-                selectedScript = JsonConvert.DeserializeObject<DrivingScript>(json);
-
-                double totalTime = 0;
-                CommandList.Items.Clear();
-                CommandList.InvalidateArrange();
-                CommandList.UpdateLayout();
-                foreach (Command cmd in selectedScript.Commands)
+                using (StreamReader reader = new StreamReader(Utils.SaveDirectory + "Scripts/" + listbox.Items[listbox.SelectedIndex].ToString() + ".json"))
                 {
-                    totalTime += cmd.TimeInState;
-                    RefreshCommandList();
+                    string json = reader.ReadToEnd();
+                    selectedScript = JsonConvert.DeserializeObject<DrivingScript>(json);
+
+                    double totalTime = 0;
+                    CommandList.Items.Clear();
+                    CommandList.InvalidateArrange();
+                    CommandList.UpdateLayout();
+                    foreach (Command cmd in selectedScript.Commands)
+                    {
+                        totalTime += cmd.TimeInState;
+                        RefreshCommandList();
+                    }
                 }
+            }
+            catch (Exception s)
+            {
+                // A file that cannot be read or parsed leaves an empty script, so the commands of
+                // the script shown before are not edited under this name.
+                System.Diagnostics.Debug.WriteLine(s.Message + "\n" + s.StackTrace);
+                selectedScript = new DrivingScript();
+                RefreshCommandList();
+                MessagePrompts.ShowGenericErrorMessage("The script could not be read.\n" + s.Message);
             }
         }
 

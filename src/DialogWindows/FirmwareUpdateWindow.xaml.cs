@@ -57,6 +57,7 @@ namespace EcuSimulator.DialogWindows
                 {
                     ComPortList.Items.Add(s);
                 }
+                ComPortList.IsEnabled = true;
                 ComPortList.SelectionChanged += ComPortList_SelectionChanged;
                 ComPortList.SelectedIndex = 0; // Default to 1st port since information is not saved prior.
                 UpdateFirmareBtn.IsEnabled = true;
@@ -223,7 +224,14 @@ namespace EcuSimulator.DialogWindows
             // Decrypt contains into single byte array that will get flashed to the ECU.  This might require quite a bit of memory to operate with.
             if (!encFilePath.IsEmpty()) 
             {
-                if (SelectedPort != null) 
+                // A file that cannot be decrypted is reported, and nothing is flashed.
+                byte[] firmwareData = DecryptFile(encFilePath);
+                if (firmwareData == null)
+                {
+                    MessageBox.Show("The downloaded Update could not be read.  Please try again.", null, MessageBoxButton.OK, MessageBoxImage.Error);
+                    OnFinishUpdating();
+                }
+                else if (SelectedPort != null) 
                 {
                     // Create new progress dialog window using 4 stages.
                     ProgressDialog dialog = new ProgressDialog();
@@ -239,7 +247,7 @@ namespace EcuSimulator.DialogWindows
                     ReceiveData.ClearBuffer();
 
                     // Initiate the firmware thread.
-                    FirmwareUpdateThread ft = new FirmwareUpdateThread(SelectedPort, ReceiveData, DecryptFile(encFilePath), this);
+                    FirmwareUpdateThread ft = new FirmwareUpdateThread(SelectedPort, ReceiveData, firmwareData, this);
                     ft.SetCallbacks(
                         // OnProgressUpdate()
                         delegate() {
@@ -371,12 +379,13 @@ namespace EcuSimulator.DialogWindows
                     }
                 }
             }
-            catch (WebException)
+            catch (Exception)
             {
+                // A failed download and a log that is not valid JSON both give no version.
                 return null;
             }
             File.Delete(Utils.SaveDirectory + savedFileName);
-            if (updateLogs.Count > 0)
+            if (updateLogs != null && updateLogs.Count > 0)
                 return updateLogs[updateLogs.Count - 1];
             else
                 return null;
