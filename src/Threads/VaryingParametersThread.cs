@@ -22,9 +22,6 @@ namespace EcuSimulator.Threads
         public VaryingParametersThread(MainWindow context)
         {
             this.context = context;
-            // A Thread can be started only once, so StartVaryingThread builds a new one for every
-            // start.
-            ParameterUpdateThread = new Thread(Run);   
         }
 
         public void StartVaryingThread()
@@ -34,6 +31,7 @@ namespace EcuSimulator.Threads
             EventSystem<ScriptVaryingUpdate>.UnsubscribeEvent(UpdateVaryingParams);
             EventSystem<ScriptVaryingUpdate>.SubscribeEvent(UpdateVaryingParams);
             isRunning = true;
+            // A Thread can be started only once, so every start builds a new one.
             ParameterUpdateThread = new Thread(Run);
             ParameterUpdateThread.Start();
         }
