@@ -34,7 +34,7 @@ namespace EcuSimulator {
 
         public J1939Control() {
             InitializeComponent();
-            InitiLizeUiElements();
+            InitializeUiElements();
             //Snaps the body scroller to be the height of the application window
             bodyScroller.Height = this.Height - 55;
 
@@ -48,7 +48,7 @@ namespace EcuSimulator {
             Properties.Settings.Default.Reload();
 
             SubscribeEvents();
-            // Saved values are loaded only after InitiLizeUiElements has set the slider ranges,
+            // Saved values are loaded only after InitializeUiElements has set the slider ranges,
             // since a Slider clamps Value to its current Minimum and Maximum.
             LoadProperties();
             InitLogo();
@@ -84,7 +84,7 @@ namespace EcuSimulator {
             if (EngineHoursAndDist.EnableAutoUpdateCheckbox.IsChecked.Value) RestartHoursDistUpdateThread();
         }
 
-        private void InitiLizeUiElements() {
+        private void InitializeUiElements() {
             #region Initialize Controls
             #region Engine Hours
             // ParameterControls index order: 0 engine hours, 1 distance, 2 idle hours, 3 vehicle

@@ -460,17 +460,17 @@ namespace EcuSimulator
                 {
                     case Protocols.J1939:
                         currentProtocolPage.StopAllThreads();
-                        J1939Control controlPage = new J1939Control();
-                        controlPage.Context = this;
-                        controlPage.InitAutoUpdateThread();
-                        LoadControl(controlPage);
+                        J1939Control j1939Page = new J1939Control();
+                        j1939Page.Context = this;
+                        j1939Page.InitAutoUpdateThread();
+                        LoadControl(j1939Page);
                         break;
                     case Protocols.OBDII:
                         currentProtocolPage.StopAllThreads();
-                        OBD2Control controlPage1 = new OBD2Control();
-                        controlPage1.Context = this;
-                        controlPage1.InitAutoUpdateThread();
-                        LoadControl(controlPage1);
+                        OBD2Control obd2Page = new OBD2Control();
+                        obd2Page.Context = this;
+                        obd2Page.InitAutoUpdateThread();
+                        LoadControl(obd2Page);
                         break;
                 }
             }

@@ -368,11 +368,11 @@ namespace EcuSimulator {
 		private void StartButton_Clicked (object sender, RoutedEventArgs e) {
 			Button sBtn = (Button)sender;
 			if (!ApplicationStarted) {
-				byte tmp = 0;
-				bool ecuParse = byte.TryParse(ECU.Text, out tmp);
+				byte address = 0;
+				bool ecuParse = byte.TryParse(ECU.Text, out address);
 				// The address must be 1-8, matching the label. Start itself only queues C0A5, and
 				// the control counts as started once that send succeeds.
-				if (ecuParse && tmp < 0x09 && tmp > 0x00) {
+				if (ecuParse && address < 0x09 && address > 0x00) {
 					SendDataFrameC0A5();
 					updateHoursAndDist.IsSimRunning = true;
 					UpdateAutoUpdateHours();

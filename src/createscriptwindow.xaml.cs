@@ -83,16 +83,16 @@ namespace EcuSimulator
 
                 // TimeInState is in minutes. For example, 62.5 splits into 1 for the hours box, 2
                 // for the minutes box and 0.5 × 60 = 30 for the seconds box.
-                double timeInSeconds = newScript.Commands[selectedCommand].TimeInState;
-                int timeInMinutes = (int)(timeInSeconds / 60);
-                int numMinutes = (int)(timeInSeconds % 60);
-                int numSeconds = (int)Math.Round(((timeInSeconds % 1) * 60.0));
+                double time = newScript.Commands[selectedCommand].TimeInState;
+                int numHours = (int)(time / 60);
+                int numMinutes = (int)(time % 60);
+                int numSeconds = (int)Math.Round(((time % 1) * 60.0));
 
                 if (newScript.Commands[selectedCommand].Action == DrivingAction.DECREASE_TEMP || newScript.Commands[selectedCommand].Action == DrivingAction.INCREASE_TEMP)
                     editCommandWindow.ParameterList.SelectedIndex = (int)newScript.Commands[selectedCommand].Parameter - 2;
 
                 editCommandWindow.ValueInput.Text = newScript.Commands[selectedCommand].ParamValue.ToString();
-                editCommandWindow.HoursText.Text = timeInMinutes.ToString();
+                editCommandWindow.HoursText.Text = numHours.ToString();
                 editCommandWindow.MinutesText.Text = numMinutes.ToString();
                 editCommandWindow.SecondsText.Text = numSeconds.ToString();
                 // A non-varying command stores -1, and the slider coerces this to its minimum of
@@ -139,16 +139,16 @@ namespace EcuSimulator
             CommandList.Items.Clear();
             foreach (Command command in newScript.Commands)
             {
-                double timeInSeconds = command.TimeInState;
-                int timeInMinutes = (int)(timeInSeconds / 60);
-                string hours = timeInMinutes < 10 ? "0" + timeInMinutes.ToString() : timeInMinutes.ToString();
+                double time = command.TimeInState;
+                int numHours = (int)(time / 60);
+                string hours = numHours < 10 ? "0" + numHours.ToString() : numHours.ToString();
 
-                int numMinutes = (int)(timeInSeconds % 60);
+                int numMinutes = (int)(time % 60);
                 string minutes = numMinutes < 10 ? "0" + numMinutes.ToString() : numMinutes.ToString();
 
                 // The fractional minute becomes seconds. For example, 62.5 is shown as 01:02:30,
                 // each part padded to two digits.
-                int numSeconds = (int)Math.Round(((timeInSeconds % 1) * 60.0));
+                int numSeconds = (int)Math.Round(((time % 1) * 60.0));
                 string seconds = numSeconds < 10 ? "0" + numSeconds.ToString() : numSeconds.ToString();
 
                 ScriptListControl scriptControl = new ScriptListControl(command.Action.GetName(),

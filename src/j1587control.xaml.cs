@@ -716,8 +716,8 @@ namespace EcuSimulator
                 byte[] ptoHoursValue = BitConverter.GetBytes((UInt32)EngineHoursAndDist.ParameterControls[4].SliderValue.Value);
                 byte[] idleHoursValue = BitConverter.GetBytes((UInt32)EngineHoursAndDist.ParameterControls[2].SliderValue.Value);
                 byte[] vehHoursValue = BitConverter.GetBytes((UInt32)EngineHoursAndDist.ParameterControls[3].SliderValue.Value);
-                byte[] distInKmsValue = BitConverter.GetBytes((UInt32)currentMiles);
-                byte someByte;
+                byte[] distInMilesValue = BitConverter.GetBytes((UInt32)currentMiles);
+                byte distTenthByte;
                 byte hrTenthByte;
                 byte ptoTenthByte;
                 byte idleTenthByte;
@@ -725,7 +725,7 @@ namespace EcuSimulator
 
                 // The fraction is truncated, not rounded. Example: 12.37 gives 3.7, sent as 3.
                 // This matches the 0.1 tick of the hour sliders.
-                someByte = (byte)(((currentMiles - (int)currentMiles) * 10));
+                distTenthByte = (byte)(((currentMiles - (int)currentMiles) * 10));
                 hrTenthByte = (byte)(((EngineHoursAndDist.ParameterControls[0].SliderValue.Value - (int)EngineHoursAndDist.ParameterControls[0].SliderValue.Value) * 10));
                 ptoTenthByte = (byte)(((EngineHoursAndDist.ParameterControls[4].SliderValue.Value - (int)EngineHoursAndDist.ParameterControls[4].SliderValue.Value) * 10));
                 idleTenthByte = (byte)(((EngineHoursAndDist.ParameterControls[2].SliderValue.Value - (int)EngineHoursAndDist.ParameterControls[2].SliderValue.Value) * 10));
@@ -753,11 +753,11 @@ namespace EcuSimulator
                 data[22] = ptoHoursValue[2];
                 data[23] = ptoHoursValue[3];
                 data[24] = ptoTenthByte;
-                data[25] = distInKmsValue[0];
-                data[26] = distInKmsValue[1];
-                data[27] = distInKmsValue[2];
-                data[28] = distInKmsValue[3];
-                data[29] = someByte;
+                data[25] = distInMilesValue[0];
+                data[26] = distInMilesValue[1];
+                data[27] = distInMilesValue[2];
+                data[28] = distInMilesValue[3];
+                data[29] = distTenthByte;
                 Utils.GenerateCrc32(ref data, 37);
                 string binary = "$" + Utils.ByteArrayToHexStr(data);
                 Debug.WriteLine(binary);

@@ -72,11 +72,11 @@ namespace EcuSimulator.Controls
 			// its scale. For example, tick 0.25 has scale 2 and shows "0.00", and tick 1 shows
 			// whole numbers.
 			decimal dec = (decimal)(sender as Slider).TickFrequency;
-			var dex = decimal.GetBits(dec)[3];
-			byte[] b = BitConverter.GetBytes(dex);
-			int ix = b[2];
+			var flags = decimal.GetBits(dec)[3];
+			byte[] flagBytes = BitConverter.GetBytes(flags);
+			int scale = flagBytes[2];
 
-			switch (ix)
+			switch (scale)
 			{
 				case 0:
 					TextLabel.Text = string.Format("{0:0}", (sender as Slider).Value);

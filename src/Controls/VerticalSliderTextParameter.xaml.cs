@@ -84,11 +84,11 @@ namespace EcuSimulator.Controls
 			// holds its scale. For example, tick 0.1 has scale 1 and shows "0.0"; tick 5 has scale
 			// 0 and shows "5"; a scale of 3 or more shows three places.
 			decimal dec = (decimal)(sender as Slider).TickFrequency;
-			var dex = decimal.GetBits(dec)[3];
-			byte[] b = BitConverter.GetBytes(dex);
-			int ix = b[2];
+			var flags = decimal.GetBits(dec)[3];
+			byte[] flagBytes = BitConverter.GetBytes(flags);
+			int scale = flagBytes[2];
 
-			switch (ix)
+			switch (scale)
 			{
 				case 0:
 					TextLabel.Text = string.Format("{0:0}", (sender as Slider).Value);

@@ -198,13 +198,13 @@ namespace EcuSimulator.DialogWindows
 
         private void ScriptSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            ComboBox listbox = (ComboBox)sender;
+            ComboBox scriptList = (ComboBox)sender;
 
             // The path is the displayed name plus ".json", matching the names stripped in
             // InitializeScriptList.
             try
             {
-                using (StreamReader reader = new StreamReader(Utils.SaveDirectory + "Scripts/" + listbox.Items[listbox.SelectedIndex].ToString() + ".json"))
+                using (StreamReader reader = new StreamReader(Utils.SaveDirectory + "Scripts/" + scriptList.Items[scriptList.SelectedIndex].ToString() + ".json"))
                 {
                     string json = reader.ReadToEnd();
                     selectedScript = JsonConvert.DeserializeObject<DrivingScript>(json);

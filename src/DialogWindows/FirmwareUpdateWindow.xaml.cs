@@ -166,7 +166,7 @@ namespace EcuSimulator.DialogWindows
                             ClosePort();
                             UpdateFirmareBtn.IsEnabled = false;
                             System.Threading.Thread.Sleep(300);
-                            StartUpdatingFirmware2();
+                            StartUpdatingFirmware();
                         });
                     }
                     else
@@ -178,7 +178,7 @@ namespace EcuSimulator.DialogWindows
                             ClosePort();
                             UpdateFirmareBtn.IsEnabled = false;
                             System.Threading.Thread.Sleep(300);
-                            StartUpdatingFirmware2();
+                            StartUpdatingFirmware();
                         }
                     }
                 }
@@ -216,7 +216,7 @@ namespace EcuSimulator.DialogWindows
         /// <summary>
         /// Replicates data stream update method.
         /// </summary>
-        private void StartUpdatingFirmware2()
+        private void StartUpdatingFirmware()
         {
             // Download content of encrypted firmware file. Directory gets cleaned when the hardware update completes.
             string encFilePath = DownloadEncryptedFirmwareFile();

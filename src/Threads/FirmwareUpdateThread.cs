@@ -407,8 +407,8 @@ namespace EcuSimulator.Threads
             }
             else
             {
-                byte[] data2 = System.Text.Encoding.UTF8.GetBytes("$$$at+mcurst\r");
-                port.Write(data2, 0, data2.Length);
+                byte[] mcuResetCmd = System.Text.Encoding.UTF8.GetBytes("$$$at+mcurst\r");
+                port.Write(mcuResetCmd, 0, mcuResetCmd.Length);
                 Thread.Sleep(250);
             }
             return result;

@@ -148,9 +148,9 @@ namespace EcuSimulator.Utilities
         /// Written into byte 6 of the A0 B5 frame; any rate other than 250K or 500K sends 0xFF, the
         /// same value as frame filler.
         /// </summary>
-        public static byte GetBaudByte(this BaudRates protocol)
+        public static byte GetBaudByte(this BaudRates baudRate)
         {
-            switch (protocol)
+            switch (baudRate)
             {
                 case BaudRates._250K:
                     return 0xAA;
