@@ -935,13 +935,13 @@ namespace EcuSimulator {
 
         private void ShowResult(string readBuffer) {
 
-            if (Context.ReceiveData.MainBuffer.Buffer.Contains((byte)0x79))  // 79 = Y
+            if (Context.ReceiveData.MainBuffer.Buffer.Contains(0x79))  // 79 = Y
             {
                 /*Data received success, do nothing*/
-            } else if (Context.ReceiveData.MainBuffer.Buffer.Contains((byte)0x6E))   // 6E = n
+            } else if (Context.ReceiveData.MainBuffer.Buffer.Contains(0x6E))   // 6E = n
             {
                 MessageBox.Show("CRC Error", "", MessageBoxButton.OK);
-            } else if (Context.ReceiveData.MainBuffer.Buffer.Contains((byte)0x65)) // 65=e
+            } else if (Context.ReceiveData.MainBuffer.Buffer.Contains(0x65)) // 65=e
             {
                 MessageBox.Show("Uncompleted frame received", "", MessageBoxButton.OK);
             } else {

@@ -305,9 +305,9 @@ namespace EcuSimulator
                 {
                     VIN.Text = properties.VIN;
                 }
-                RPM.SliderValue.Value = (float)(properties.Rpm);
+                RPM.SliderValue.Value = properties.Rpm;
                 RotateGauge(RPM.SliderValue, RpmGaugePointer);
-                Speed.SliderValue.Value = (int)(properties.Speed);
+                Speed.SliderValue.Value = properties.Speed;
                 RotateGauge(Speed.SliderValue, SpeedGaugePointer);
                 EngineHoursAndDist.ParameterControls[0].SliderValue.Value = properties.TotalEngineHours;
                 EngineHoursAndDist.ParameterControls[2].SliderValue.Value = properties.TotalIdleHours;
@@ -822,10 +822,10 @@ namespace EcuSimulator
                 data[10] = tempIntercooler;
                 // Fuel and oil are also high byte first. Example: -40 °F + 8192 = 8152 = 0x1FD8
                 // gives 0x1F and then 0xD8.
-                data[11] = (byte)tempFuel[1];
-                data[12] = (byte)tempFuel[0];
-                data[13] = (byte)tempOil[1];
-                data[14] = (byte)tempOil[0];
+                data[11] = tempFuel[1];
+                data[12] = tempFuel[0];
+                data[13] = tempOil[1];
+                data[14] = tempOil[0];
                 Utils.GenerateCrc32(ref data, 37);
                 string binary = "$" + BitConverter.ToString(data).Replace("-", "$");
                 Debug.WriteLine(binary);

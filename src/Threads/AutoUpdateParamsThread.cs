@@ -125,16 +125,16 @@ namespace EcuSimulator.Threads
                         context.Dispatcher.Invoke(()=> {
 
                             int i = 0;
-                            int speed = (int)parameterSliders[(int)SpeedIndex].Value;
-                            if(parameterSliders[(int)RpmIndex].Value > 0)
+                            int speed = (int)parameterSliders[SpeedIndex].Value;
+                            if(parameterSliders[RpmIndex].Value > 0)
                             {
-                                for (i = (int)TotalHoursIndex; i < parameterSliders.Count; i++)
+                                for (i = TotalHoursIndex; i < parameterSliders.Count; i++)
                                 {
                                     // An hour is added per 3600 seconds, so a 3-second pass adds
                                     // about 0.00083.
                                     currParameterValues[i] += (time - prevTime) / 3600.0;
                                 }
-                                for (i = (int)TotalHoursIndex; i < parameterSliders.Count; i++)
+                                for (i = TotalHoursIndex; i < parameterSliders.Count; i++)
                                 {
                                     if (parameterSliders[i] != null)
                                     {
@@ -148,27 +148,27 @@ namespace EcuSimulator.Threads
                                 // Idle hours grow only when RPM is above zero and speed is zero.
                                 if (speed > 0)
                                 {
-                                    if (parameterSliders[(int)DistanceIndex] != null)
+                                    if (parameterSliders[DistanceIndex] != null)
                                     {
                                         // Speed times elapsed hours: at speed 60, a 3-second pass
                                         // adds 0.05.
-                                        currParameterValues[(int)DistanceIndex] += speed * (time - prevTime) / 3600.0;
-                                        if (checkForUpdate[1](currParameterValues[(int)DistanceIndex], prevParameterValues[(int)DistanceIndex]))
+                                        currParameterValues[DistanceIndex] += speed * (time - prevTime) / 3600.0;
+                                        if (checkForUpdate[1](currParameterValues[DistanceIndex], prevParameterValues[DistanceIndex]))
                                         {
                                             sendData = true;
-                                            UpdateSlider((int)DistanceIndex);
+                                            UpdateSlider(DistanceIndex);
                                         }
                                     }
                                 }
                                 else
                                 {
-                                    if (parameterSliders[(int)IdleHoursIndex] != null)
+                                    if (parameterSliders[IdleHoursIndex] != null)
                                     {
-                                        currParameterValues[(int)IdleHoursIndex] += (time - prevTime) / 3600.0;
-                                        if (checkForUpdate[0](currParameterValues[(int)IdleHoursIndex], prevParameterValues[(int)IdleHoursIndex]))
+                                        currParameterValues[IdleHoursIndex] += (time - prevTime) / 3600.0;
+                                        if (checkForUpdate[0](currParameterValues[IdleHoursIndex], prevParameterValues[IdleHoursIndex]))
                                         {
                                             sendData = true;
-                                            UpdateSlider((int)IdleHoursIndex);
+                                            UpdateSlider(IdleHoursIndex);
                                         }
                                     }
                                 }

@@ -26,13 +26,13 @@ namespace EcuSimulator.Utilities
             // The fill must come before the header bytes are set, otherwise they would be
             // overwritten with 0xFF.
             Utils.FillArray(ref data, (byte)0xFF);
-            data[0] = (byte)0xA0;
+            data[0] = 0xA0;
             // Bytes 2-3 are set to 0x00 and byte 4 to 0xFF explicitly, although the fill already
             // put 0xFF in byte 4.
-            data[1] = (byte)0x10;
-            data[2] = (byte)0x00;
-            data[3] = (byte)0x00;
-            data[4] = (byte)0xFF;
+            data[1] = 0x10;
+            data[2] = 0x00;
+            data[3] = 0x00;
+            data[4] = 0xFF;
             // The CRC is computed last; changing any of bytes 0-36 after this call makes the frame
             // fail its check.
             Utils.GenerateCrc32(ref data, 37);
@@ -51,8 +51,8 @@ namespace EcuSimulator.Utilities
             byte[] data = new byte[41];
             Utils.FillArray(ref data, (byte)0xFF);
 
-            data[0] = (byte)0xA0;
-            data[1] = (byte)0xAE;
+            data[0] = 0xA0;
+            data[1] = 0xAE;
 
             Utils.GenerateCrc32(ref data, 37);
             // Produces a trace line like "$A0$AE$FF...", with one "$" before each byte.
@@ -75,8 +75,8 @@ namespace EcuSimulator.Utilities
             byte[] data = new byte[41];
             Utils.FillArray(ref data, (byte)0xFF);
 
-            data[0] = (byte)0xA0;
-            data[1] = (byte)0xB5;
+            data[0] = 0xA0;
+            data[1] = 0xB5;
 
             // Unlisted protocols put 0x00 here, and unlisted baud rates put 0xFF in byte 6.
             data[5] = protocol.GetProtocolByte();
@@ -101,8 +101,8 @@ namespace EcuSimulator.Utilities
             byte[] data = new byte[41];
             Utils.FillArray(ref data, (byte)0xFF);
 
-            data[0] = (byte)0xA0;
-            data[1] = (byte)0xC0;
+            data[0] = 0xA0;
+            data[1] = 0xC0;
 
             Utils.GenerateCrc32(ref data, 37);
 
@@ -123,8 +123,8 @@ namespace EcuSimulator.Utilities
             byte[] data = new byte[41];
             Utils.FillArray(ref data, (byte)0xFF);
 
-            data[0] = (byte)0xA0;
-            data[1] = (byte)0xC5;
+            data[0] = 0xA0;
+            data[1] = 0xC5;
 
             Utils.GenerateCrc32(ref data, 37);
             string debug = "$" + BitConverter.ToString(data).Replace("-", "$");
@@ -143,12 +143,12 @@ namespace EcuSimulator.Utilities
             byte[] data = new byte[41];
             Utils.FillArray(ref data, (byte)0xFF);
 
-            data[0] = (byte)0xA0;
-            data[1] = (byte)0xDA;
+            data[0] = 0xA0;
+            data[1] = 0xDA;
             // This frame carries 55 AA in bytes 2-3, while the reset-MCU frame carries AA 55. Both
             // pairs are covered by the CRC.
-            data[2] = (byte)0x55;
-            data[3] = (byte)0xAA;
+            data[2] = 0x55;
+            data[3] = 0xAA;
 
             Utils.GenerateCrc32(ref data, 37);
             string debug = "$" + BitConverter.ToString(data).Replace("-", "$");
@@ -167,10 +167,10 @@ namespace EcuSimulator.Utilities
             byte[] data = new byte[41];
             Utils.FillArray(ref data, (byte)0xFF);
 
-            data[0] = (byte)0xA0;
-            data[1] = (byte)0xD5;
-            data[2] = (byte)0xAA;
-            data[3] = (byte)0x55;
+            data[0] = 0xA0;
+            data[1] = 0xD5;
+            data[2] = 0xAA;
+            data[3] = 0x55;
 
             Utils.GenerateCrc32(ref data, 37);
             string debug = "$" + BitConverter.ToString(data).Replace("-", "$");
