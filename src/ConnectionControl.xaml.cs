@@ -51,9 +51,7 @@ namespace EcuSimulator
             RefreshBaudRateList();
 
             // SET LOGO
-            TransformedBitmap bitmapSource = null;
-            bitmapSource = new TransformedBitmap(new BitmapImage(new Uri("pack://application:,,,/images/GES Logo.png")), new System.Windows.Media.ScaleTransform(0.5, 0.5));
-            MainLogo.Source = bitmapSource;
+            MainLogo.Source = new TransformedBitmap(new BitmapImage(new Uri("pack://application:,,,/images/GES Logo.png")), new System.Windows.Media.ScaleTransform(0.5, 0.5));
         }
 
         /// <summary>

@@ -527,7 +527,6 @@ namespace EcuSimulator {
         }
 
         private void StartButton_Clicked(object sender, RoutedEventArgs e) {
-            Button button = (Button)sender;
             if (!ApplicationStarted) {
                 byte result = 0;
                 // byte.TryParse accepts only whole numbers from 0 to 255.
@@ -694,8 +693,7 @@ namespace EcuSimulator {
         private void RotateGauge(Slider slider, Image pointer) {
             // The angle runs from -130° at 0 to +130° at the slider maximum. Speed 127.5 of 255,
             // or RPM 4016 of 8032, points straight up at 0°.
-            RotateTransform rotateTransform1 = new RotateTransform((slider.Value / slider.Maximum) * 260 - 130) { CenterX = .5, CenterY = .5 };
-            pointer.RenderTransform = rotateTransform1;
+            pointer.RenderTransform = new RotateTransform((slider.Value / slider.Maximum) * 260 - 130) { CenterX = .5, CenterY = .5 };
         }
 
         private void SendSliderSpeedRpmTemp(object sender, MouseEventArgs e) {

@@ -440,7 +440,6 @@ namespace EcuSimulator
 
         private void ToggleLogo_Clicked(object sender, RoutedEventArgs e)
         {
-            MenuItem clickedItem = (MenuItem)sender;
             JalveVikLogo.IsChecked = false;
             DraritecLogo.IsChecked = true;
             this.Icon = new BitmapImage(new Uri("pack://application:,,,/images/ges_logo.ico"));

@@ -366,7 +366,6 @@ namespace EcuSimulator {
 		}
 
 		private void StartButton_Clicked (object sender, RoutedEventArgs e) {
-			Button sBtn = (Button)sender;
 			if (!ApplicationStarted) {
 				byte address = 0;
 				bool ecuParse = byte.TryParse(ECU.Text, out address);
@@ -564,18 +563,13 @@ namespace EcuSimulator {
 				byte[] data = new byte[41];
 				// Every byte not written below stays 0xFF in the 41-byte frame.
 				Utils.FillArray<byte>(ref data, 0xFF);
-				byte[] engineHours = new byte[4];
-				byte[] engineHoursPTO = new byte[4];
-				byte[] idleEngineHours = new byte[4];
-				byte[] odometer = new byte[4];
-
 				double odometerDouble = EngineHoursAndDist.ParameterControls[1].SliderValue.Value;
 				//Engine Hours
-				engineHours = BitConverter.GetBytes((uint)(EngineHoursAndDist.ParameterControls[0].SliderValue.Value * 3600.0));
-				engineHoursPTO = BitConverter.GetBytes((uint)(EngineHoursAndDist.ParameterControls[3].SliderValue.Value * 3600.0));
-				idleEngineHours = BitConverter.GetBytes((uint)(EngineHoursAndDist.ParameterControls[2].SliderValue.Value * 3600.0));
+				byte[] engineHours = BitConverter.GetBytes((uint)(EngineHoursAndDist.ParameterControls[0].SliderValue.Value * 3600.0));
+				byte[] engineHoursPTO = BitConverter.GetBytes((uint)(EngineHoursAndDist.ParameterControls[3].SliderValue.Value * 3600.0));
+				byte[] idleEngineHours = BitConverter.GetBytes((uint)(EngineHoursAndDist.ParameterControls[2].SliderValue.Value * 3600.0));
 				//Odometer
-				odometer = BitConverter.GetBytes((uint)odometerDouble);
+				byte[] odometer = BitConverter.GetBytes((uint)odometerDouble);
 				// Tenths of a kilometre, truncated. For example, 1234.56 km gives (0.56 * 10) =
 				// 5.6, which is sent as 5, while byte 17-20 carry 1234.
 				byte odometerDividend = (byte)((odometerDouble - (int)odometerDouble) * 10);

@@ -474,7 +474,6 @@ namespace EcuSimulator
         /// </summary>
         private void StartButton_Clicked(object sender, RoutedEventArgs e)
         {
-            Button clickedBtn = (Button)sender;
             if (!ApplicationStarted)
             {
                 SendDataFrameD0A5();

@@ -53,10 +53,8 @@ namespace EcuSimulator.DialogWindows
                             string json = reader.ReadToEnd();
                             selectedScript = JsonConvert.DeserializeObject<DrivingScript>(json);
 
-                            double totalTime = 0;
                             foreach (Command cmd in selectedScript.Commands)
                             {
-                                totalTime += cmd.TimeInState;
                                 RefreshCommandList();
                             }
                         }
@@ -209,13 +207,11 @@ namespace EcuSimulator.DialogWindows
                     string json = reader.ReadToEnd();
                     selectedScript = JsonConvert.DeserializeObject<DrivingScript>(json);
 
-                    double totalTime = 0;
                     CommandList.Items.Clear();
                     CommandList.InvalidateArrange();
                     CommandList.UpdateLayout();
                     foreach (Command cmd in selectedScript.Commands)
                     {
-                        totalTime += cmd.TimeInState;
                         RefreshCommandList();
                     }
                 }

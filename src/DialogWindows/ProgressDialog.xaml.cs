@@ -123,7 +123,7 @@ namespace EcuSimulator.DialogWindows
             // Advance the Progress bar
             try { 
             worker.ReportProgress(ProgressValue);
-            } catch (Exception e) { }
+            } catch (Exception) { }
         }
     }
 }

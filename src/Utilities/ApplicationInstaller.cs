@@ -72,7 +72,7 @@ namespace EcuSimulator.Utilities
                 // This method check the isIntsallable falg which is part of the manifest
                 iphm.AssertApplicationRequirements(true);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 MessagePrompts.ShowGenericErrorMessage("An error occurred while verifying the application.");
                 return;
@@ -151,7 +151,7 @@ namespace EcuSimulator.Utilities
                 if(logs.Count>0)return logs[logs.Count-1].Points;
                 return null;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 ErrorLog.LogError("Unable to download Update from Server");
                 return null;
@@ -212,7 +212,7 @@ namespace EcuSimulator.Utilities
                     DateUpdated = time,
                     Key = Properties.Settings.Default.LicenseKey
                 };
-                String output = ApiClient.CreateSoftwareUpdateLog(log).Result;
+                ApiClient.CreateSoftwareUpdateLog(log).Wait();
             }
             catch (Exception ex)
             {

@@ -16,11 +16,9 @@ namespace EcuSimulator.Utilities
         {
             long time = ApiClient.GetCurrentUnixTime().Result;
             Directory.CreateDirectory(Path.GetDirectoryName(ErrorLogFile));
-            Boolean logExists = false;
-            if (File.Exists(ErrorLogFile)) logExists = true;
-            using (StreamWriter sr = new StreamWriter(ErrorLogFile, logExists))
+            using (StreamWriter writer = new StreamWriter(ErrorLogFile, File.Exists(ErrorLogFile)))
             {
-                sr.WriteLine(time.ToString()+": " + error);
+                writer.WriteLine(time.ToString()+": " + error);
             }
         }
     }

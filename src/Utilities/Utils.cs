@@ -133,8 +133,7 @@ namespace EcuSimulator.Utilities
                                 // A file in the older J1939 layout fails to deserialise here and
                                 // is converted in the catch. An error in that second attempt
                                 // propagates to the caller.
-                                var j1939Data = JsonConvert.DeserializeObject<J1939Parameters>(jsonData);
-                                return j1939Data;
+                                return JsonConvert.DeserializeObject<J1939Parameters>(jsonData);
                             }
                             catch(Exception) //Convert data if save is containing older format
                             {
@@ -174,11 +173,9 @@ namespace EcuSimulator.Utilities
                                 return converted;
                             }
                         case Protocols.OBDII:
-                            var obd2Data = JsonConvert.DeserializeObject<OBD2Parameters>(jsonData);
-                            return obd2Data;
+                            return JsonConvert.DeserializeObject<OBD2Parameters>(jsonData);
                         case Protocols.J1587:
-                            var j1587Data = JsonConvert.DeserializeObject<J1587Parameters>(jsonData);
-                            return j1587Data;
+                            return JsonConvert.DeserializeObject<J1587Parameters>(jsonData);
                     }
                 }
             }
