@@ -163,7 +163,7 @@ namespace EcuSimulator
                     case DrivingAction.DECREASE_TEMP:
                         // Temperature parameters start at the third Parameter value. For example,
                         // "Engine Oil" (index 2) becomes (Parameter)4.
-                        param = (Parameter)ParameterList.SelectedIndex + 2; 
+                        param = (Parameter)ParameterList.SelectedIndex + (int)Parameter.INTERCOOLER_TEMP;
                         break;
                     default:
                         param = Parameter.RPM;

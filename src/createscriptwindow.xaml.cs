@@ -89,7 +89,7 @@ namespace EcuSimulator
                 int numSeconds = (int)Math.Round(((time % 1) * 60.0));
 
                 if (newScript.Commands[selectedCommand].Action == DrivingAction.DECREASE_TEMP || newScript.Commands[selectedCommand].Action == DrivingAction.INCREASE_TEMP)
-                    editCommandWindow.ParameterList.SelectedIndex = (int)newScript.Commands[selectedCommand].Parameter - 2;
+                    editCommandWindow.ParameterList.SelectedIndex = newScript.Commands[selectedCommand].Parameter - Parameter.INTERCOOLER_TEMP;
 
                 editCommandWindow.ValueInput.Text = newScript.Commands[selectedCommand].ParamValue.ToString();
                 editCommandWindow.HoursText.Text = numHours.ToString();

@@ -142,7 +142,7 @@ namespace EcuSimulator.DialogWindows
                 // Only temperature actions select a parameter here. Their list starts at Parameter
                 // value 2, hence the offset.
                 if (selectedScript.Commands[selectedCommand].Action == DrivingAction.DECREASE_TEMP || selectedScript.Commands[selectedCommand].Action == DrivingAction.INCREASE_TEMP)
-                    createCommand.ParameterList.SelectedIndex = (int)selectedScript.Commands[selectedCommand].Parameter - 2;
+                    createCommand.ParameterList.SelectedIndex = selectedScript.Commands[selectedCommand].Parameter - Parameter.INTERCOOLER_TEMP;
 
                 createCommand.ValueInput.Text = selectedScript.Commands[selectedCommand].ParamValue.ToString();
                 createCommand.HoursText.Text = cmdHrs.ToString();
